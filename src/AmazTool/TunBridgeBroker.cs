@@ -74,7 +74,7 @@ internal static class TunBridgeBroker
             {
                 if (e.Data is null) return;
                 errors.Enqueue(e.Data);
-                while (errors.Count > 200) errors.TryDequeue(out _);
+                while (errors.Count > 200) errors.TryDequeue(out var _);
             };
             if (!core.Start()) throw new IOException("Could not start the TUN relay.");
             core.BeginErrorReadLine();
