@@ -8,6 +8,7 @@ namespace AmazTool.Tests;
 public class TunBridgeOptionsTests
 {
     private static readonly string WorkingDirectory = Path.GetTempPath();
+    private static readonly TunBridgeOptions Valid = new() { WorkingDirectory = WorkingDirectory, SocksPort = 1 };
 
     private static JsonNode Config(TunBridgeOptions options) => JsonNode.Parse(options.BuildConfig())!;
 
@@ -43,14 +44,14 @@ public class TunBridgeOptionsTests
 
     public static TheoryData<TunBridgeOptions> InvalidOptions => new()
     {
-        new TunBridgeOptions { WorkingDirectory = WorkingDirectory, SocksPort = 0 },
-        new TunBridgeOptions { WorkingDirectory = WorkingDirectory, SocksPort = 1, DnsPort = 65536 },
-        new TunBridgeOptions { WorkingDirectory = WorkingDirectory, SocksPort = 1, Mtu = 575 },
-        new TunBridgeOptions { WorkingDirectory = WorkingDirectory, SocksPort = 1, ReadyPort = -1 },
-        new TunBridgeOptions { WorkingDirectory = WorkingDirectory, SocksPort = 1, Stack = "lwip" },
-        new TunBridgeOptions { WorkingDirectory = WorkingDirectory, SocksPort = 1, DnsType = "https" },
-        new TunBridgeOptions { WorkingDirectory = WorkingDirectory, SocksPort = 1, DnsServer = "dns.example" },
-        new TunBridgeOptions { WorkingDirectory = "relative", SocksPort = 1 },
+        Valid with { SocksPort = 0 },
+        Valid with { DnsPort = 65536 },
+        Valid with { Mtu = 575 },
+        Valid with { ReadyPort = -1 },
+        Valid with { Stack = "lwip" },
+        Valid with { DnsType = "https" },
+        Valid with { DnsServer = "dns.example" },
+        Valid with { WorkingDirectory = "relative" },
     };
 
     [Theory]
@@ -61,7 +62,7 @@ public class TunBridgeOptionsTests
     [Fact]
     public void BuildConfigFollowsOptionalSwitches()
     {
-        var plain = Config(new TunBridgeOptions { WorkingDirectory = WorkingDirectory, SocksPort = 1 });
+        var plain = Config(Valid);
         Assert.Null(plain["inbounds"]![0]!["route_address"]);
         Assert.Single(plain["inbounds"]!.AsArray());
         Assert.Single(plain["dns"]!["rules"]!.AsArray());
@@ -70,7 +71,7 @@ public class TunBridgeOptionsTests
         Assert.Contains(plain["route"]!["rules"]!.AsArray(), r => (string?)r!["action"] == "sniff");
         Assert.Equal("warn", (string?)plain["log"]!["level"]);
 
-        var switched = Config(new TunBridgeOptions { WorkingDirectory = WorkingDirectory, SocksPort = 1, Ipv6 = true, Sniff = false, DiagnosticLogging = true });
+        var switched = Config(Valid with { Ipv6 = true, Sniff = false, DiagnosticLogging = true });
         Assert.Equal("[\"172.18.0.1/30\",\"fdfe:dcba:9876::1/126\"]", switched["inbounds"]![0]!["address"]!.ToJsonString());
         Assert.Equal("prefer_ipv4", (string?)switched["dns"]!["strategy"]);
         Assert.DoesNotContain(switched["route"]!["rules"]!.AsArray(), r => (string?)r!["action"] == "sniff");
