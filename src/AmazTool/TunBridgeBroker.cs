@@ -99,7 +99,7 @@ internal static class TunBridgeBroker
                 if (stopRequest.IsCompleted) return;
                 // Ready requires the named adapter to be up, hold the expected address, and own
                 // the probed route.
-                ready = NetworkInterface.GetAllNetworkInterfaces().Any(n => n.Name == "v2rayN-TUN" && n.OperationalStatus == OperationalStatus.Up && n.GetIPProperties().UnicastAddresses.Any(a => a.Address.ToString() == "172.18.0.1") && RouteReady(options, n));
+                ready = NetworkInterface.GetAllNetworkInterfaces().Any(n => n.Name == TunBridgeOptions.InterfaceName && n.OperationalStatus == OperationalStatus.Up && n.GetIPProperties().UnicastAddresses.Any(a => a.Address.ToString() == "172.18.0.1") && RouteReady(options, n));
                 if (ready)
                 {
                     try
