@@ -199,9 +199,9 @@ internal static class TunBridgeBroker
         // Without automatic routing no route is installed, so only the adapter and proxy checks
         // apply.
         if (!options.AutoRoute) return true;
-        // Family 2 is IPv4. The address bytes are already in network order, and reading them with
-        // BitConverter keeps that order in memory.
-        var destination = new V4Address { Family = 2, Address = BitConverter.ToUInt32(IPAddress.Parse(options.RouteProbeAddress).GetAddressBytes()) };
+        // The address bytes are already in network order, and reading them with BitConverter keeps
+        // that order in memory.
+        var destination = new V4Address { Family = (ushort)AddressFamily.InterNetwork, Address = BitConverter.ToUInt32(IPAddress.Parse(options.RouteProbeAddress).GetAddressBytes()) };
         // A return of 0 means success. The route counts as ready only when the best interface for
         // the probe address is this adapter.
         return GetBestInterfaceEx(ref destination, out var interfaceIndex) == 0 && interfaceIndex == adapter.GetIPProperties().GetIPv4Properties()?.Index;
